@@ -1,0 +1,13 @@
+namespace CosmicBrowser.Models;
+
+/// <summary>
+/// Download states.
+/// </summary>
+public enum DownloadState
+{
+    InProgress,
+    Completed,
+    Cancelled,
+    Interrupted,
+    Paused
+}

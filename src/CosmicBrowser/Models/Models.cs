@@ -1,0 +1,10 @@
+namespace CosmicBrowser.Models;
+
+// ── Enums ───────────────────────────────────────────────────────────
+
+public enum ThemeMode
+{
+    CosmicDark,
+    BlackHole,
+    Nebula
+}

@@ -1,0 +1,38 @@
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Controls.Primitives;
+using System.Windows.Automation;
+using System.Windows.Input;
+using CosmicBrowser.Models;
+using CosmicBrowser.ViewModels;
+
+namespace CosmicBrowser.Views;
+
+public partial class FavoritesPage : UserControl
+{
+    public FavoritesPage()
+    {
+        InitializeComponent();
+    }
+
+    private void FavoriteRow_MouseLeftButtonUp(object sender, MouseButtonEventArgs e)
+    {
+        if (e.OriginalSource is DependencyObject source && FindButton(source) is not null)
+            return;
+        if (sender is FrameworkElement { DataContext: Favorite favorite } &&
+            DataContext is FavoritesViewModel viewModel)
+        {
+            viewModel.OpenFavoriteCommand.Execute(favorite);
+        }
+    }
+
+    private static ButtonBase? FindButton(DependencyObject source)
+    {
+        while (source is not null)
+        {
+            if (source is ButtonBase button) return button;
+            source = source is System.Windows.Media.Visual ? System.Windows.Media.VisualTreeHelper.GetParent(source) : null;
+        }
+        return null;
+    }
+}
