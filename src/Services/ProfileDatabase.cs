@@ -461,8 +461,9 @@ public sealed class ProfileDatabase
     {
         await using var connection = await OpenAsync();
         await using var command = connection.CreateCommand();
-        command.CommandText = "DELETE FROM history WHERE url LIKE $q ESCAPE '\\';";
-        command.Parameters.AddWithValue("$q", $"%{EscapeLike(host)}%");
+        command.CommandText = "DELETE FROM history WHERE url LIKE $q ESCAPE '\\' OR url LIKE $port ESCAPE '\\';";
+        command.Parameters.AddWithValue("$q", $"%://{EscapeLike(host)}/%");
+        command.Parameters.AddWithValue("$port", $"%://{EscapeLike(host)}:%");
         await command.ExecuteNonQueryAsync();
     }
 

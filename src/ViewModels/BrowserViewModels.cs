@@ -231,7 +231,7 @@ public sealed class GroqViewModel : ObservableObject, IDisposable
                 conversation.UpdatedAt = DateTimeOffset.Now;
                 SaveConversation(conversation);
                 Status = ex.Message;
-                StatusKind = ex.Kind is GroqFailureKind.Authentication or GroqFailureKind.Permission ? "error" : "warning";
+                StatusKind = ex.Kind is GroqFailureKind.InvalidKey or GroqFailureKind.NotConfigured ? "error" : "warning";
                 Error = ex.Message;
                 IsBusy = false;
                 PageEvent?.Invoke(this, new GroqPageEvent("groq-error", string.Empty, ex.Message, ex.Kind.ToString().ToLowerInvariant()));

@@ -25,3 +25,13 @@ public enum SidebarSection
 {
     Home, Favorites, History, Downloads, Extensions, Profiles, Settings
 }
+
+/// <summary>Raccourci de la page d'accueil.</summary>
+public sealed class ShortcutLink
+{
+    public long Id { get; set; }
+    public string Title { get; set; } = string.Empty;
+    public string Url { get; set; } = string.Empty;
+    public int Position { get; set; }
+    public string Accent { get; set; } = "#8B5CF6";
+}

@@ -1,4 +1,5 @@
 using CosmicBrowser.Models;
+using Microsoft.Data.Sqlite;
 
 namespace CosmicBrowser.Services;
 
@@ -65,6 +66,7 @@ public sealed class ProfileService
     }
     public void DeleteProfileFiles(Profile profile)
     {
+        SqliteConnection.ClearAllPools(); // une connexion du pool garderait la base ouverte
         TryDeleteDirectory(profile.UserDataFolder);
         TryDeleteFile(AppPaths.ProfileDatabasePath(profile.Id) + "-wal");
         TryDeleteFile(AppPaths.ProfileDatabasePath(profile.Id) + "-shm");
@@ -75,6 +77,7 @@ public sealed class ProfileService
     {
         var guest = Profiles.FirstOrDefault(p => p.IsGuest);
         if (guest is null) return;
+        SqliteConnection.ClearAllPools();
         TryDeleteDirectory(guest.UserDataFolder);
         string guestDb = AppPaths.ProfileDatabasePath(guest.Id);
         TryDeleteFile(guestDb + "-wal"); TryDeleteFile(guestDb + "-shm");

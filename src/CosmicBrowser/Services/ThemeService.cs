@@ -64,7 +64,7 @@ public sealed class ThemeService
 
     public static string DefaultAccent(ThemeMode theme) => "#FFFFFF";
     public static string SecondaryFor(ThemeMode theme) => "#D4D4D4";
-    public static (string Accent, string Surface) ThemeBaseColors(ThemeMode theme) => theme switch
+    public static (string Backdrop, string Panel) ThemeBaseColors(ThemeMode theme) => theme switch
     {
         ThemeMode.BlackHole => ("#000000", "#070707"),
         ThemeMode.Nebula => ("#0B0B0B", "#121212"),

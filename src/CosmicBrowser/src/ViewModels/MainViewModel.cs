@@ -255,8 +255,7 @@ public sealed class MainViewModel : ObservableObject, IDisposable
         try
         {
             var progress = new Progress<double>(value => UpdateProgress = Math.Clamp(value, 0, 1) * 100.0);
-            var installer = await Services.Updates.DownloadInstallerAsync(_availableUpdate, progress).ConfigureAwait(true);
-            _downloadedInstaller = installer;
+            _downloadedInstaller = await Services.Updates.DownloadInstallerAsync(_availableUpdate, progress).ConfigureAwait(true);
             UpdateBannerMessage = "Mise à jour téléchargée. Redémarre pour l'installer.";
             UpdateBannerActionLabel = "Redémarrer et installer";
         }
