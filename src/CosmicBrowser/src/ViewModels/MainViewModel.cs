@@ -272,7 +272,7 @@ public sealed class MainViewModel : ObservableObject, IDisposable
     }
 
     public void OpenSettingsSection(string section) { SelectedSection = SidebarSection.Settings; if (Enum.TryParse<SettingsCategory>(section, true, out var category)) SettingsVm.SelectedCategory = category; }
-    public void ShowBrowserSurface() { var changed = SetProperty(ref _selectedSection, SidebarSection.Home); var detachedPage = CurrentPage is not null; if (detachedPage) CurrentPage = null; if (changed || detachedPage) OnPropertyChanged(nameof(IsBuiltinPageVisible), nameof(IsHomeSelected)); }
+    public void ShowBrowserSurface() { var changed = SetProperty(ref _selectedSection, SidebarSection.Home, nameof(SelectedSection)); var detachedPage = CurrentPage is not null; if (detachedPage) CurrentPage = null; if (changed || detachedPage) OnPropertyChanged(nameof(IsBuiltinPageVisible), nameof(IsHomeSelected)); }
 
     public async Task NavigateAddressAsync()
     {
