@@ -6,16 +6,10 @@ namespace CosmicBrowser.Tests;
 
 public class DownloadsAndSessionTests
 {
-    private static async Task<ProfileDatabase> OpenAsync()
-    {
-        var db = new ProfileDatabase(Path.Combine(TestData.NewFolder(), "profile.db"));
-        await db.InitializeAsync(); return db;
-    }
-
     [Fact]
     public async Task A_download_is_upserted_read_back_deleted_and_the_ledger_cleared()
     {
-        var db = await OpenAsync();
+        var db = await TestData.OpenDatabaseAsync();
         var entry = new DownloadEntry { Id = "d1", FileName = "a.zip", Url = "https://a.test/a.zip", TotalBytes = 100, ReceivedBytes = 10 };
         await db.UpsertDownloadAsync(entry);
         entry.ReceivedBytes = 100;
@@ -41,7 +35,7 @@ public class DownloadsAndSessionTests
     [Fact]
     public async Task Session_tabs_of_two_windows_are_saved_loaded_in_order_and_cleared()
     {
-        var db = await OpenAsync();
+        var db = await TestData.OpenDatabaseAsync();
         await db.SaveSessionAsync([new SessionTabInfo { WindowIndex = 0, Position = 0, Url = "https://old.test/" }]);
         await db.SaveSessionAsync(
         [

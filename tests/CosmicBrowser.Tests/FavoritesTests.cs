@@ -5,16 +5,10 @@ namespace CosmicBrowser.Tests;
 
 public class FavoritesTests
 {
-    private static async Task<ProfileDatabase> OpenAsync()
-    {
-        var db = new ProfileDatabase(Path.Combine(TestData.NewFolder(), "profile.db"));
-        await db.InitializeAsync(); return db;
-    }
-
     [Fact]
     public async Task Deleting_a_folder_keeps_its_favorites_without_a_folder()
     {
-        var db = await OpenAsync();
+        var db = await TestData.OpenDatabaseAsync();
         var folder = await db.AddFolderAsync(" Lectures ");
         await db.RenameFolderAsync(folder.Id, "Docs");
         var favorite = await db.AddFavoriteAsync("Manuel", "https://docs.test/", folder.Id);
@@ -33,7 +27,7 @@ public class FavoritesTests
     [Fact]
     public async Task Favorites_are_added_found_updated_reordered_and_deleted()
     {
-        var db = await OpenAsync();
+        var db = await TestData.OpenDatabaseAsync();
         var folder = await db.AddFolderAsync("Outils");
         var a = await db.AddFavoriteAsync("A", "https://a.test/");
         var b = await db.AddFavoriteAsync("  ", "https://b.test/");

@@ -5,16 +5,10 @@ namespace CosmicBrowser.Tests;
 
 public class HistoryTests
 {
-    private static async Task<ProfileDatabase> OpenAsync()
-    {
-        var db = new ProfileDatabase(Path.Combine(TestData.NewFolder(), "profile.db"));
-        await db.InitializeAsync(); return db;
-    }
-
     [Fact]
     public async Task A_visit_is_recorded_and_a_repeat_within_a_minute_counts_on_the_same_row()
     {
-        var db = await OpenAsync();
+        var db = await TestData.OpenDatabaseAsync();
         await db.AddHistoryAsync("https://a.test/", "Accueil");
         await db.AddHistoryAsync("https://a.test/", "");
         await db.AddHistoryAsync("https://b.test/", "B");
@@ -30,7 +24,7 @@ public class HistoryTests
     [Fact]
     public async Task Search_takes_percent_and_underscore_literally()
     {
-        var db = await OpenAsync();
+        var db = await TestData.OpenDatabaseAsync();
         foreach (var url in new[] { "https://a.test/100%", "https://a.test/100x", "https://a.test/a_b", "https://a.test/axb" })
             await db.AddHistoryAsync(url, "");
 
@@ -41,7 +35,7 @@ public class HistoryTests
     [Fact]
     public async Task Entries_are_deleted_one_by_one_by_host_and_all_at_once()
     {
-        var db = await OpenAsync();
+        var db = await TestData.OpenDatabaseAsync();
         foreach (var url in new[] { "https://a.test/1", "https://a.test/2", "https://b.test/", "https://data.test/" })
             await db.AddHistoryAsync(url, "");
         var first = (await db.GetHistoryAsync()).Single(h => h.Url == "https://a.test/1");

@@ -8,8 +8,7 @@ public class ShortcutTests
     [Fact]
     public async Task The_six_seeded_shortcuts_can_be_added_to_updated_reordered_and_deleted()
     {
-        var db = new ProfileDatabase(Path.Combine(TestData.NewFolder(), "profile.db"));
-        await db.InitializeAsync();
+        var db = await TestData.OpenDatabaseAsync();
         var seeded = await db.GetShortcutsAsync();
         Assert.Equal(["YouTube", "Spotify", "Gmail", "GitHub", "Wikipedia", "Twitch"], seeded.Select(s => s.Title));
 

@@ -14,6 +14,13 @@ internal static class TestData
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", Home);
     }
 
+    public static async Task<Services.ProfileDatabase> OpenDatabaseAsync()
+    {
+        var database = new Services.ProfileDatabase(Path.Combine(NewFolder(), "profile.db"));
+        await database.InitializeAsync();
+        return database;
+    }
+
     public static string NewFolder()
     {
         var folder = Path.Combine(Home, Guid.NewGuid().ToString("N"));
