@@ -468,6 +468,7 @@ public sealed class TabWorkspace : ObservableObject, IAsyncDisposable
     {
         var tab = new BrowserTab(url) { IsPinned = isPinned, GroupName = groupName, GroupColor = groupColor ?? TabGroup.Palette[0] };
         tab.PropertyChanged += OnTabPropertyChanged;
+        tab.ZoomChanged += (_, _) => { if (ReferenceEquals(tab, ActiveTab)) TabsChanged?.Invoke(this, EventArgs.Empty); };
         var view = new BrowserTabView(tab, _services, IsPrivate, _privateFolder);
         WireView(view);
         _views[tab.Id] = view;
