@@ -129,7 +129,7 @@ public partial class MainWindow : Window
         var key = e.Key == Key.System ? e.SystemKey : e.Key;
         var mods = Keyboard.Modifiers;
         const ModifierKeys ctrlShift = ModifierKeys.Control | ModifierKeys.Shift;
-        if (key == Key.Tab && (mods == ModifierKeys.Control || mods == ctrlShift)) ActivateRelativeTab(mods == ctrlShift ? -1 : 1);
+        if (key == Key.Tab && (mods == ModifierKeys.Control || mods == ctrlShift)) _vm.ActivateRelativeTab(mods == ctrlShift ? -1 : 1);
         else if (key == Key.L && mods == ModifierKeys.Control) FocusAddress();
         else if (key == Key.A && mods == ctrlShift) _ = ToggleAssistantAsync();
         else if (key == Key.F12 && mods == ModifierKeys.None) Workspace.ActiveView?.OpenDevTools();
@@ -139,15 +139,6 @@ public partial class MainWindow : Window
             return;
         }
         e.Handled = true;
-    }
-
-    private void ActivateRelativeTab(int offset)
-    {
-        var tabs = Workspace.VisibleTabs;
-        if (tabs.Count == 0) return;
-        var current = Workspace.ActiveTab is { } active ? tabs.IndexOf(active) : -1;
-        _vm.ShowBrowserSurface();
-        _ = Workspace.ActivateAsync(tabs[current < 0 ? 0 : (current + offset + tabs.Count) % tabs.Count]);
     }
 
     private void FocusAddress()

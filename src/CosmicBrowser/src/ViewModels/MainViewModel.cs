@@ -419,7 +419,7 @@ public sealed class MainViewModel : ObservableObject, IDisposable
         }
     }
 
-    private void ActivateRelativeTab(int offset)
+    public void ActivateRelativeTab(int offset)
     {
         var tabs = Workspace.VisibleTabs;
         if (tabs.Count == 0) return;
