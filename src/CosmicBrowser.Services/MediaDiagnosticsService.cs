@@ -94,8 +94,9 @@ public sealed class MediaDiagnosticsService
 
         try
         {
-            var raw = await core.ExecuteScriptAsync(ProbeScript);
-            var json = System.Text.Json.JsonSerializer.Deserialize<string>(raw);
+            var parameters = System.Text.Json.JsonSerializer.Serialize(new { expression = ProbeScript, awaitPromise = true, returnByValue = true });
+            using var reply = System.Text.Json.JsonDocument.Parse(await core.CallDevToolsProtocolMethodAsync("Runtime.evaluate", parameters));
+            var json = reply.RootElement.GetProperty("result").TryGetProperty("value", out var value) ? value.GetString() : null;
             if (string.IsNullOrEmpty(json))
             {
                 result.Widevine = "sonde vide";

@@ -127,12 +127,13 @@ public sealed class DownloadService
                         operation.BytesReceivedChanged -= onBytesReceived;
                         break;
                     case CoreWebView2DownloadState.Interrupted:
-                        if (entry.State != DownloadState.Paused)
+                        if (entry.State != DownloadState.Paused && entry.State != DownloadState.Cancelled)
                         {
                             entry.State = DownloadState.Interrupted;
                             entry.FinishedAt = DateTimeOffset.Now;
                         }
-                        operation.BytesReceivedChanged -= onBytesReceived;
+                        if (entry.State != DownloadState.Paused)
+                            operation.BytesReceivedChanged -= onBytesReceived;
                         break;
                 }
                 Changed?.Invoke(this, EventArgs.Empty);

@@ -191,6 +191,7 @@ public sealed class GroqViewModel : ObservableObject, IDisposable
                 pageContext,
                 delta => _dispatcher.BeginInvoke(() =>
                 {
+                    placeholder.Content += delta;
                     if (ReferenceEquals(_current, conversation))
                         PageEvent?.Invoke(this, new GroqPageEvent("groq-delta", delta, string.Empty, string.Empty));
                 }),

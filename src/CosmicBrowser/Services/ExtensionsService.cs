@@ -125,7 +125,10 @@ public sealed class ExtensionsService
             if (existing != null && string.Equals(existing.Version, item.Version, StringComparison.OrdinalIgnoreCase))
                 return existing;
             if (existing != null)
+            {
                 await RemoveCoreAsync(profile, existing.Id).ConfigureAwait(true);
+                installed.Remove(existing);
+            }
             var entry = await InstallCoreAsync(profile, item, installed).ConfigureAwait(true);
             LastError = null;
             return entry;
@@ -273,7 +276,7 @@ public sealed class ExtensionsService
     }
 
     private static string ProfileKey(CoreWebView2Profile profile)
-        => string.IsNullOrWhiteSpace(profile.ProfileName) ? "default" : profile.ProfileName;
+        => string.IsNullOrWhiteSpace(profile.ProfilePath) ? "default" : profile.ProfilePath;
 
     private static List<InstalledExtensionRecord> LoadRegistry()
     {

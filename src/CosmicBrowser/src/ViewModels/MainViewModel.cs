@@ -307,12 +307,12 @@ public sealed class MainViewModel : ObservableObject, IDisposable
             {
                 var (count, index) = await view.StartFindAsync(FindText, FindCaseSensitive, FindWholeWord);
                 _hasActiveFind = true;
-                FindStatus = count == 0 ? "Aucun résultat" : $"{index + 1} / {count}";
+                FindStatus = count == 0 ? "Aucun résultat" : $"{index} / {count}";
             }
             else
             {
                 var (count, index) = previous ? view.FindPrevious() : view.FindNext();
-                FindStatus = count == 0 ? "Aucun résultat" : $"{index + 1} / {count}";
+                FindStatus = count == 0 ? "Aucun résultat" : $"{index} / {count}";
             }
         }
         catch (Exception exception) { FindStatus = "Recherche indisponible"; LogService.Warn("Recherche dans la page impossible : " + exception.GetType().Name); }
