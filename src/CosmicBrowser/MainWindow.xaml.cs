@@ -179,6 +179,7 @@ public partial class MainWindow : Window
 
     private void FindBox_KeyDown(object sender, KeyEventArgs e)
     {
+        if (e.Key == Key.Escape) { e.Handled = true; Run(_vm.CloseFindCommand); return; }
         if (e.Key != Key.Enter) return;
         e.Handled = true;
         Run(Keyboard.Modifiers.HasFlag(ModifierKeys.Shift) ? _vm.FindPreviousCommand : _vm.FindNextCommand);
@@ -278,6 +279,8 @@ public partial class MainWindow : Window
             _groq.StateChanged += OnGroqStateChanged;
             _groq.PageEvent += OnGroqPageEvent;
             _services.Settings.Changed += OnSettingsChanged;
+            _services.Groq.KeyChanged += OnSettingsChanged;
+            Workspace.ActiveTabChanged += OnGroqStateChanged;
             _assistantView = new BrowserTabView(new BrowserTab("https://cosmic.home/assistant.html"), _services, IsPrivate);
             _assistantView.MessageReceived += OnAssistantMessage;
             _assistantView.ShortcutRequested += OnAssistantShortcut;
@@ -320,6 +323,8 @@ public partial class MainWindow : Window
     private void DisposeAssistant()
     {
         _services.Settings.Changed -= OnSettingsChanged;
+        _services.Groq.KeyChanged -= OnSettingsChanged;
+        Workspace.ActiveTabChanged -= OnGroqStateChanged;
         if (_groq is { } groq)
         {
             _groq = null;

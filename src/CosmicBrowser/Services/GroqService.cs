@@ -23,9 +23,12 @@ public sealed class GroqService
 
     public bool IsConfigured => _store.HasKey;
 
-    public void SaveKey(string key) { _store.Save(key); LogService.Info("Clé API Groq enregistrée."); }
+    /// <summary>La clé vient d'être enregistrée ou supprimée.</summary>
+    public event EventHandler? KeyChanged;
 
-    public void ClearKey() { _store.Clear(); LogService.Info("Clé API Groq supprimée."); }
+    public void SaveKey(string key) { _store.Save(key); LogService.Info("Clé API Groq enregistrée."); KeyChanged?.Invoke(this, EventArgs.Empty); }
+
+    public void ClearKey() { _store.Clear(); LogService.Info("Clé API Groq supprimée."); KeyChanged?.Invoke(this, EventArgs.Empty); }
 
     public async Task<GroqConnectionResult> TestConnectionAsync(string model)
     {
