@@ -50,6 +50,7 @@ public sealed class UpdateServiceTests : IAsyncLifetime
         }
 
         await Assert.ThrowsAsync<InvalidDataException>(() => updates.CheckAsync(_baseUrl + "/broken"));
+        await Assert.ThrowsAsync<InvalidDataException>(() => updates.CheckAsync("http://updates.cosmic.invalid/feed/9.9.9"));
 
         var requests = _requests;
         var none = await updates.CheckAsync("  ");

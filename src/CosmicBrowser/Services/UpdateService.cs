@@ -8,7 +8,7 @@ namespace CosmicBrowser.Services;
 
 public sealed record UpdateCheckResult(bool Available, UpdateManifest? Manifest, string Message);
 
-/// <summary>Mises à jour : manifeste JSON publié sur un flux http(s), installateur vérifié par SHA-256.</summary>
+/// <summary>Mises à jour : manifeste JSON publié sur un flux https (http sur cette machine seulement), installateur vérifié par SHA-256.</summary>
 public sealed class UpdateService
 {
     private static readonly JsonSerializerOptions ManifestJson = new() { PropertyNameCaseInsensitive = true };
@@ -103,9 +103,9 @@ public sealed class UpdateService
     }
 
     private static Uri WebAddress(string? text, string what)
-        => Uri.TryCreate((text ?? string.Empty).Trim(), UriKind.Absolute, out var uri) && (uri.Scheme == Uri.UriSchemeHttp || uri.Scheme == Uri.UriSchemeHttps)
+        => Uri.TryCreate((text ?? string.Empty).Trim(), UriKind.Absolute, out var uri) && (uri.Scheme == Uri.UriSchemeHttps || uri.Scheme == Uri.UriSchemeHttp && uri.IsLoopback)
             ? uri
-            : throw new InvalidDataException($"L'adresse {what} doit commencer par http:// ou https://.");
+            : throw new InvalidDataException($"L'adresse {what} doit commencer par https:// (http:// sur cette machine seulement).");
 
     private static Version? ParseVersion(string? text)
     {
