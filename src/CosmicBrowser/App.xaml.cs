@@ -64,7 +64,7 @@ public partial class App : System.Windows.Application
             var candidate = raw.Trim().Trim('"');
             if (string.IsNullOrWhiteSpace(candidate) || candidate.StartsWith("--", StringComparison.Ordinal)) continue;
             if (Uri.TryCreate(candidate, UriKind.Absolute, out var uri) && UrlParser.IsNavigableScheme(uri)) return uri.ToString();
-            if (File.Exists(candidate)) return new Uri(candidate).AbsoluteUri;
+            if (File.Exists(candidate)) return new Uri(Path.GetFullPath(candidate)).AbsoluteUri;
         }
         return null;
     }

@@ -287,7 +287,7 @@ public partial class MainWindow : Window
             AssistantHost.Children.Add(_assistantView);
             await _assistantView.EnsureInitializedAsync();
         }
-        catch (Exception ex) { LogService.Error("Ouverture de l'assistant Groq impossible", ex); }
+        catch (Exception ex) { LogService.Error("Ouverture de l'assistant Groq impossible", ex); DisposeAssistant(); }
     }
 
     private async void OnAssistantMessage(object? sender, TabMessageEventArgs e)

@@ -1,4 +1,5 @@
 using System.Collections.ObjectModel;
+using System.Collections.Specialized;
 using System.Windows.Input;
 using CosmicBrowser.Browser;
 using CosmicBrowser.Helpers;
@@ -8,7 +9,7 @@ using CosmicBrowser.Views;
 
 namespace CosmicBrowser.ViewModels;
 
-public sealed class DownloadsViewModel : PageViewModel
+public sealed class DownloadsViewModel : PageViewModel, IDisposable
 {
     public DownloadsViewModel(AppServices services, TabWorkspace workspace) : base(services, workspace)
     {
@@ -21,7 +22,7 @@ public sealed class DownloadsViewModel : PageViewModel
         RemoveCommand = new AsyncRelayCommand(p => p is DownloadEntry entry ? Services.Downloads.RemoveAsync(entry) : Task.CompletedTask,
             p => p is DownloadEntry { State: not DownloadState.InProgress });
         ClearCommand = new AsyncRelayCommand(ClearAsync);
-        Items.CollectionChanged += (_, _) => OnPropertyChanged(nameof(IsEmpty));
+        Items.CollectionChanged += OnItemsChanged;
     }
 
     public ObservableCollection<DownloadEntry> Items => Services.Downloads.Items;
@@ -35,6 +36,10 @@ public sealed class DownloadsViewModel : PageViewModel
     public ICommand CancelCommand { get; }
     public ICommand RemoveCommand { get; }
     public ICommand ClearCommand { get; }
+
+    public void Dispose() => Items.CollectionChanged -= OnItemsChanged;
+
+    private void OnItemsChanged(object? sender, NotifyCollectionChangedEventArgs e) => OnPropertyChanged(nameof(IsEmpty));
 
     private async Task ClearAsync()
     {

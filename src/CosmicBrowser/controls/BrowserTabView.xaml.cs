@@ -778,8 +778,8 @@ namespace CosmicBrowser.Controls
             }
         }
 
-        public void GoBack() { if (_core?.CanGoBack == true) _core.GoBack(); }
-        public void GoForward() { if (_core?.CanGoForward == true) _core.GoForward(); }
+        public void GoBack() { if (_core?.CanGoBack == true) { _showingErrorPage = false; _failedUrl = null; _core.GoBack(); } }
+        public void GoForward() { if (_core?.CanGoForward == true) { _showingErrorPage = false; _failedUrl = null; _core.GoForward(); } }
 
         public void Reload()
         {

@@ -330,6 +330,7 @@ public sealed class MainViewModel : ObservableObject, IDisposable
         _downloadTimer.Stop();
         Services.Settings.Changed -= OnSettingsChanged;
         Services.Downloads.Changed -= OnDownloadsChanged;
+        Downloads.Dispose();
         SettingsVm.SectionRequested -= (_, _) => { };
     }
 
