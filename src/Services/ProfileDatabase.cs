@@ -439,10 +439,11 @@ public sealed class ProfileDatabase
         await using var command = connection.CreateCommand();
         command.CommandText = """
             SELECT id, url, title, visited_at, visit_count FROM history
-            WHERE url LIKE $q ESCAPE '\'
+            WHERE url LIKE $q ESCAPE '\' OR url LIKE $port ESCAPE '\'
             ORDER BY visited_at DESC LIMIT $limit;
             """;
-        command.Parameters.AddWithValue("$q", $"%{EscapeLike(host)}%");
+        command.Parameters.AddWithValue("$q", $"%://{EscapeLike(host)}/%");
+        command.Parameters.AddWithValue("$port", $"%://{EscapeLike(host)}:%");
         command.Parameters.AddWithValue("$limit", limit);
 
         return await ReadHistoryAsync(command);

@@ -176,8 +176,8 @@ public sealed class ExtensionsViewModel : PageViewModel
         try
         {
             await Services.Extensions.InstallAsync(profile, row.Item).ConfigureAwait(true);
-            Status = $"« {row.Item.Name} » {row.Item.Version} installée. Rechargez les onglets ouverts pour activer son filtrage.";
             await LoadAsync().ConfigureAwait(true);
+            Status = $"« {row.Item.Name} » {row.Item.Version} installée. Rechargez les onglets ouverts pour activer son filtrage.";
         }
         catch (Exception exception)
         {
@@ -196,8 +196,8 @@ public sealed class ExtensionsViewModel : PageViewModel
         try
         {
             await Services.Extensions.UpdateAsync(profile, row.Item).ConfigureAwait(true);
-            Status = $"« {row.Item.Name} » mise à jour vers {row.Item.Version}. Rechargez les onglets ouverts.";
             await LoadAsync().ConfigureAwait(true);
+            Status = $"« {row.Item.Name} » mise à jour vers {row.Item.Version}. Rechargez les onglets ouverts.";
         }
         catch (Exception exception)
         {
@@ -217,10 +217,10 @@ public sealed class ExtensionsViewModel : PageViewModel
         try
         {
             await Services.Extensions.SetEnabledAsync(profile, row.Installed.Id, enable).ConfigureAwait(true);
+            await LoadAsync().ConfigureAwait(true);
             Status = enable
                 ? "« " + row.Item.Name + " » activée. Rechargez les onglets ouverts pour appliquer le changement."
                 : "« " + row.Item.Name + " » désactivée pour ce profil.";
-            await LoadAsync().ConfigureAwait(true);
         }
         catch (Exception exception)
         {
@@ -245,8 +245,8 @@ public sealed class ExtensionsViewModel : PageViewModel
         try
         {
             await Services.Extensions.RemoveAsync(profile, row.Installed.Id).ConfigureAwait(true);
-            Status = "« " + row.Item.Name + " » retirée de ce profil. Rechargez les onglets ouverts.";
             await LoadAsync().ConfigureAwait(true);
+            Status = "« " + row.Item.Name + " » retirée de ce profil. Rechargez les onglets ouverts.";
         }
         catch (Exception exception)
         {
@@ -265,8 +265,8 @@ public sealed class ExtensionsViewModel : PageViewModel
         try
         {
             await Services.Extensions.SetEnabledAsync(profile, entry.Id, !entry.IsEnabled).ConfigureAwait(true);
-            Status = entry.IsEnabled ? "« " + entry.Name + " » désactivée." : "« " + entry.Name + " » activée.";
             await LoadAsync().ConfigureAwait(true);
+            Status = entry.IsEnabled ? "« " + entry.Name + " » désactivée." : "« " + entry.Name + " » activée.";
         }
         catch (Exception exception)
         {
@@ -290,8 +290,8 @@ public sealed class ExtensionsViewModel : PageViewModel
         try
         {
             await Services.Extensions.RemoveAsync(profile, entry.Id).ConfigureAwait(true);
-            Status = "« " + entry.Name + " » retirée.";
             await LoadAsync().ConfigureAwait(true);
+            Status = "« " + entry.Name + " » retirée.";
         }
         catch (Exception exception)
         {

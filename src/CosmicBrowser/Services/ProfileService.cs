@@ -81,6 +81,7 @@ public sealed class ProfileService
         TryDeleteDirectory(guest.UserDataFolder);
         string guestDb = AppPaths.ProfileDatabasePath(guest.Id);
         TryDeleteFile(guestDb + "-wal"); TryDeleteFile(guestDb + "-shm");
+        TryDeleteFile(AppPaths.ProfileSettingsPath(guest.Id)); TryDeleteFile(AppPaths.GroqHistoryPath(guest.Id));
         var freshDb = new ProfileDatabase(AppPaths.ProfileDatabasePath(guest.Id));
         TryDeleteFile(guestDb);
         await freshDb.InitializeAsync();
