@@ -119,15 +119,14 @@ public partial class App : System.Windows.Application
         _isSwitchingProfile = true;
         try
         {
-            var snapshots = Current.Windows.OfType<MainWindow>().ToList().Select(w => (tabs: (IReadOnlyList<SessionTabInfo>)w.Workspace.CaptureSession(), isPrivate: w.IsPrivate)).ToList();
+            var snapshots = Current.Windows.OfType<MainWindow>().ToList().Select(w => (tabs: w.Workspace.CaptureSession(), isPrivate: w.IsPrivate)).ToList();
             foreach (var window in Current.Windows.OfType<MainWindow>().ToList()) await window.PrepareForProfileSwitchAsync();
             await Services.Profiles.SwitchAsync(profileId);
             Services.Theme.Apply(Services.CurrentSettings);
             await Services.Downloads.InitializeAsync();
             foreach (var snapshot in snapshots)
             {
-                var tabs = snapshot.tabs;
-                CreateWindow(Services, snapshot.isPrivate, restore: tabs.Count > 0 ? tabs : null);
+                CreateWindow(Services, snapshot.isPrivate, restore: snapshot.tabs.Count > 0 ? snapshot.tabs : null);
             }
             if (Current.Windows.Count == 0) CreateWindow(Services, isPrivate: false);
             LogService.Info("Profil actif : " + (Services.Profiles.ActiveProfile?.Name ?? "inconnu"));

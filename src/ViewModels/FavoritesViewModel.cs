@@ -56,7 +56,7 @@ public sealed class FavoritesViewModel : PageViewModel
     public bool IsBusy { get => _isBusy; private set => SetProperty(ref _isBusy, value); }
     public bool IsEmpty => Items.Count == 0;
 
-    public new ICommand LoadCommand { get; }
+    public ICommand LoadCommand { get; }
     public ICommand RefreshCommand { get; }
     public ICommand AddFavoriteCommand { get; }
     public ICommand AddFolderCommand { get; }

@@ -17,16 +17,15 @@ public partial class SettingsPage : UserControl
     {
         if (DataContext is not SettingsViewModel viewModel)
             return;
-        var box = GroqKeyBox;
-        if (string.IsNullOrWhiteSpace(box.Password))
+        if (string.IsNullOrWhiteSpace(GroqKeyBox.Password))
         {
             viewModel.ReportGroqKeyInput("Saisissez une clé API Groq.");
             return;
         }
         try
         {
-            if (await viewModel.SaveGroqKeyAsync(box.Password))
-                box.Clear();
+            if (await viewModel.SaveGroqKeyAsync(GroqKeyBox.Password))
+                GroqKeyBox.Clear();
         }
         catch (Exception ex)
         {
