@@ -40,7 +40,7 @@ public sealed class AppSettings
     public bool AutoInstallBundledExtensions { get; set; } = true;
     public bool ResourceSaver { get; set; }
     public bool DataSaverEnabled { get; set; }
-    public string GroqModel { get; set; } = "openai/gpt-oss-120b";
+    public string GroqModel { get; set; } = Services.GroqDefaults.Model;
     public string UpdateFeedUrl { get; set; } = string.Empty;
     public string DashboardCity { get; set; } = "Paris";
     public SitePermissions Permissions { get; set; } = new();

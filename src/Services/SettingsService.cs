@@ -65,7 +65,7 @@ public sealed class SettingsService
         settings.Permissions ??= new();
         settings.DashboardCity = string.IsNullOrWhiteSpace(settings.DashboardCity) ? "Paris" : settings.DashboardCity.Trim()[..Math.Min(80, settings.DashboardCity.Trim().Length)];
         string model = settings.GroqModel?.Trim() ?? string.Empty;
-        settings.GroqModel = model.Length == 0 || GroqDefaults.IsRetiredDefault(model) ? "openai/gpt-oss-120b" : model[..Math.Min(80, model.Length)];
+        settings.GroqModel = model.Length == 0 || GroqDefaults.IsRetiredDefault(model) ? GroqDefaults.Model : model[..Math.Min(80, model.Length)];
         string feed = settings.UpdateFeedUrl?.Trim() ?? string.Empty;
         settings.UpdateFeedUrl = feed.Length > 500 ? feed[..500] : feed;
         return settings;

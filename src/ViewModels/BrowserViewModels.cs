@@ -272,9 +272,9 @@ public sealed class GroqViewModel : ObservableObject, IDisposable
         {
             if (_workspace.ActiveView is not { } view || (_workspace.ActiveTab?.IsInternal ?? true))
                 return string.Empty;
-            var json = await view.ExecuteScriptAsync("document.body ? document.body.innerText.slice(0, 12000) : ''");
+            var json = await view.ExecuteScriptAsync($"document.body ? document.body.innerText.slice(0, {GroqDefaults.MaxContextCharacters}) : ''");
             var text = JsonSerializer.Deserialize<string>(json) ?? string.Empty;
-            return text.Length <= 12000 ? text : text[..12000];
+            return text.Length <= GroqDefaults.MaxContextCharacters ? text : text[..GroqDefaults.MaxContextCharacters];
         }
         catch (Exception ex)
         {
