@@ -1,7 +1,5 @@
 using System;
 using System.Globalization;
-using System.Text.Json;
-using System.Text.Json.Serialization;
 
 namespace CosmicBrowser.Models;
 

@@ -1,7 +1,6 @@
 using System.Collections.ObjectModel;
 using System.Diagnostics;
 using System.IO;
-using System.Text.Json;
 using Microsoft.Web.WebView2.Core;
 using Microsoft.Win32;
 using CosmicBrowser.Models;

@@ -1,10 +1,8 @@
 using System.Collections.ObjectModel;
 using System.Text.Json;
-using System.Windows;
 using System.Windows.Input;
 using System.Windows.Threading;
 using CosmicBrowser.Browser;
-using CosmicBrowser.Controls;
 using CosmicBrowser.Helpers;
 using CosmicBrowser.Models;
 using CosmicBrowser.Services;

@@ -1,12 +1,10 @@
 using System.Collections.ObjectModel;
-using System.Windows;
 using System.Windows.Input;
 using CosmicBrowser.Browser;
 using CosmicBrowser.Helpers;
 using CosmicBrowser.Models;
 using CosmicBrowser.Services;
 using CosmicBrowser.Views;
-using Microsoft.Web.WebView2.Core;
 
 namespace CosmicBrowser.ViewModels;
 

@@ -6,7 +6,6 @@ using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using System.Windows.Threading;
 using CosmicBrowser.Browser;
-using CosmicBrowser.Controls;
 using CosmicBrowser.Helpers;
 using CosmicBrowser.Models;
 using CosmicBrowser.Services;

@@ -1,7 +1,6 @@
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
-using System.Windows.Automation;
 using System.Windows.Input;
 using CosmicBrowser.Models;
 using CosmicBrowser.ViewModels;
